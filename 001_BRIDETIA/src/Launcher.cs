@@ -76,12 +76,12 @@ public sealed class Launcher : Form {
                 PatchEngine engine=new PatchEngine();
                 // Each path segment is escaped separately so "/" still separates folders while
                 // spaces and other reserved characters are encoded.
-                engine.Download=delegate(Entry entry,string destination) { string baseValue=baseUrl.EndsWith("/")?baseUrl:baseUrl+"/"; var encoded=entry.Path.Split('/'); for(int i=0;i<encoded.Length;i++) encoded[i]=Uri.EscapeDataString(encoded[i]); PatchEngine.Download(baseValue+string.Join("/",encoded),destination); };
+                engine.Fetch=delegate(Entry entry,string destination) { string baseValue=baseUrl.EndsWith("/")?baseUrl:baseUrl+"/"; var encoded=entry.Path.Split('/'); for(int i=0;i<encoded.Length;i++) encoded[i]=Uri.EscapeDataString(encoded[i]); PatchEngine.Download(baseValue+string.Join("/",encoded),destination); };
                 show("Checking client files...", 12);
                 // Preparation fills 12 to 67 percent, e.g. progress 0.5 shows 12 + 27 = 39.
                 string source=engine.Prepare(root,m,temp,delegate(string message,double progress) { show(message, 12+(int)(progress*55)); });
                 show("Applying client files...", 75);
-                string applied=engine.Apply(source);
+                string applied=engine.Install(source);
                 string installedManifest=Path.Combine(root,"BRIDETIA","installed-manifest.json");
                 string backup=Path.Combine(root, "BRIDETIA", "install-stage", "old-" + m.Version + ".json");
                 File.Copy(manifestPath, backup, true);

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.Xml;
 
 namespace BRIDETIA
@@ -19,7 +20,14 @@ namespace BRIDETIA
         public string Root, PublicKey;
         public Action<string, int> Progress = (a,e)=>{};
         public Action<string> BeforeReplace;
+        /// <summary>
+        /// The update check's per-file download: the entry and the staging file it must be written to.
+        /// </summary>
+        public Action<Entry, string> Fetch;
+        Manifest Pending;
+        public PatchEngine(){}
         public PatchEngine(string root, string key){ Root=Path.GetFullPath(root); PublicKey=key; }
+        static bool Same(string path, Entry e){ return File.Exists(path)&&new FileInfo(path).Length==e.Size&&FileHash(path).Equals(e.Hash,StringComparison.OrdinalIgnoreCase); }
         static string Hash(byte[] bytes){ using(var s=SHA256.Create()) return BitConverter.ToString(s.ComputeHash(bytes)).Replace("-","").ToLowerInvariant(); }
         public static string FileHash(string path){ using(var s=SHA256.Create()) using(var f=File.OpenRead(path)) return BitConverter.ToString(s.ComputeHash(f)).Replace("-","").ToLowerInvariant(); }
         /// <summary>
@@ -88,6 +96,37 @@ namespace BRIDETIA
             if(File.Exists(journalPath)){ Progress("Restoring previous client files...",0); Restore(Parse(File.ReadAllBytes(journalPath))); Directory.Delete(Work,true); return; }
             if(Directory.Exists(Work)) Directory.Delete(Work,true);
         }
+        /// <summary>
+        /// Copies one update file (https or a local path) to destination, capped as one patch file is.
+        /// </summary>
+        public static void Download(string source, string destination){ File.WriteAllBytes(destination,Read(source,128*1024*1024)); }
+        /// <summary>
+        /// Reads the update check's JSON manifest; one without a version or files is refused.
+        /// </summary>
+        public static Manifest ReadManifest(string path){ var m=new JavaScriptSerializer().Deserialize<Manifest>(Encoding.UTF8.GetString(Read(path,4*1024*1024))); if(m==null||string.IsNullOrEmpty(m.Version)||m.Files==null||m.Files.Count==0) throw new InvalidDataException("Invalid update manifest"); return m; }
+        /// <summary>
+        /// Fetches every client file that is missing or differs in size or hash into a staging folder
+        /// under temp, checks each against the manifest, and returns that folder.
+        /// </summary>
+        public string Prepare(string root, Manifest m, string temp, Action<string, double> progress)
+        {
+            Root=Path.GetFullPath(root); Pending=m; var stage=Path.Combine(temp,"stage"); Directory.CreateDirectory(stage); int done=0;
+            foreach(var e in m.Files){ if(!Same(SafePath(Root,e.Path),e)){ var s=SafePath(stage,e.Path); Directory.CreateDirectory(Path.GetDirectoryName(s)); Fetch(e,s); if(!Same(s,e)) throw new InvalidDataException("Downloaded file verification failed: "+e.Path); } progress("Checking client files...",(double)(++done)/m.Files.Count); }
+            return stage;
+        }
+        /// <summary>
+        /// Copies the staged files over the client's and returns a file in BRIDETIA/install-stage that
+        /// holds the manifest just installed.
+        /// </summary>
+        public string Install(string source)
+        {
+            foreach(var e in Pending.Files){ var s=SafePath(source,e.Path); if(!File.Exists(s)) continue; if(BeforeReplace!=null) BeforeReplace(e.Path); var target=SafePath(Root,e.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(s,target,true); }
+            var applied=Path.Combine(Root,"BRIDETIA","install-stage","new-"+Pending.Version+".json"); Directory.CreateDirectory(Path.GetDirectoryName(applied)); File.WriteAllText(applied,new JavaScriptSerializer().Serialize(Pending)); return applied;
+        }
+        /// <summary>
+        /// Rehashes every client file in the manifest; a mismatch throws.
+        /// </summary>
+        public void Revalidate(string root, Manifest m, Action<string, double> progress){ int done=0; foreach(var e in m.Files){ if(!Same(SafePath(root,e.Path),e)) throw new IOException("Installed file verification failed: "+e.Path); progress("Verifying client files...",(double)(++done)/m.Files.Count); } }
         public string Apply(string manifestLocation)
         {
             // Recovery runs first so that every new attempt starts from the last consistent client
@@ -107,7 +146,7 @@ namespace BRIDETIA
             if(entries.Count==0) throw new InvalidDataException("Empty patch");
             // Size is compared before hashing so that most changed files are spotted without
             // reading their contents.
-            var current=true; foreach(var e in entries) { var p=SafePath(Root,e.Path); if(!File.Exists(p)||new FileInfo(p).Length!=e.Size||!FileHash(p).Equals(e.Hash,StringComparison.OrdinalIgnoreCase)){current=false;break;} }
+            var current=true; foreach(var e in entries) if(!Same(SafePath(Root,e.Path),e)){current=false;break;}
             if(current){ Progress("Client is up to date.",100); return version; }
             string location; Uri mu;
             // A remote archive must stay on the same https host and port as the signed manifest; a
