@@ -47,7 +47,7 @@ public class LauncherTests
         Write(root, "ini/GameSetUp.ini", "[ScreenMode]\r\nScreenModeRecord=0");
         // keep.dat is not on the server: fetching it would fail the update.
         Write(root, "keep.dat", "unchanged");
-        var manifest = new JavaScriptSerializer().Serialize(new Manifest { Version = "5096", Files = new List<Entry> { Record(server, "ini/GameSetUp.ini"), Record(server, "data/new.dat"), Record(root, "keep.dat") } });
+        var manifest = new JavaScriptSerializer().Serialize(new Manifest { Version = "5096", Files = new List<Entry> { Record(server, "ini/GameSetUp.ini"), Record(server, "data/new.dat"), Record(root, "keep.dat") } }) + "\n";
         var manifestPath = Write(server, "manifest.json", manifest);
         Write(root, "BRIDETIA/launcher.ini", "ManifestURL=" + manifestPath + "\nBaseURL=" + server + "\n");
         File.Copy(Path.Combine(Built, "BRIDETIA.exe"), Path.Combine(root, "BRIDETIA.exe"));

@@ -86,8 +86,8 @@ public sealed class Launcher : Form {
                 string backup=Path.Combine(root, "BRIDETIA", "install-stage", "old-" + m.Version + ".json");
                 File.Copy(manifestPath, backup, true);
                 File.Copy(backup, installedManifest, true);
-                File.Copy(applied, Path.Combine(root,"BRIDETIA","installed-manifest.json"), true);
                 File.Copy(manifestPath, applied, true);
+                File.Copy(applied, Path.Combine(root,"BRIDETIA","installed-manifest.json"), true);
                 // Revalidation fills 87 to 97 percent of the bar.
                 engine.Revalidate(root,m,delegate(string message,double progress){ show(message,87+(int)(progress*10)); });
             });
@@ -106,10 +106,10 @@ public sealed class Launcher : Form {
             // hold them open.
             if(!running) ClientOptions.Apply(root);
             Process s=Process.Start(new ProcessStartInfo(exe,"blacknull"){WorkingDirectory=root,UseShellExecute=true});
+            status.Text="Game started. PLAY opens another client."; play.Text="OPEN ANOTHER CLIENT";
             // Priority is applied after start; failure here is reported but does not stop the
             // game.
             if(ClientOptions.Read(root,"Priority","0")=="1") { try { s.PriorityClass=ProcessPriorityClass.AboveNormal; } catch { status.Text="Game started; priority setting was unavailable."; } }
-            status.Text="Game started. PLAY opens another client."; play.Text="OPEN ANOTHER CLIENT";
         } catch(Exception ex) { MessageBox.Show(this,ex.Message,"BRIDETIA",MessageBoxButtons.OK,MessageBoxIcon.Warning); }
     }
     [STAThread] static void Main() {
