@@ -105,11 +105,11 @@ public sealed class Launcher : Form {
             // Client files are rewritten only when no game is running, since a running client may
             // hold them open.
             if(!running) ClientOptions.Apply(root);
-            Process s=Process.Start(new ProcessStartInfo(exe,"blacknull"){WorkingDirectory=root,UseShellExecute=true});
+            Process game=Process.Start(new ProcessStartInfo(exe,"blacknull"){WorkingDirectory=root,UseShellExecute=true});
             status.Text="Game started. PLAY opens another client."; play.Text="OPEN ANOTHER CLIENT";
             // Priority is applied after start; failure here is reported but does not stop the
             // game.
-            if(ClientOptions.Read(root,"Priority","0")=="1") { try { s.PriorityClass=ProcessPriorityClass.AboveNormal; } catch { status.Text="Game started; priority setting was unavailable."; } }
+            if(ClientOptions.Read(root,"Priority","0")=="1") { try { game.PriorityClass=ProcessPriorityClass.AboveNormal; } catch { status.Text="Game started; priority setting was unavailable."; } }
         } catch(Exception ex) { MessageBox.Show(this,ex.Message,"BRIDETIA",MessageBoxButtons.OK,MessageBoxIcon.Warning); }
     }
     [STAThread] static void Main() {
@@ -218,9 +218,9 @@ public static class ClientOptions {
         string resolution=Read(root,"Resolution","auto");
         // "800" maps to base index 0, "1024" to 2, anything else to the monitor-based choice;
         // adding 1 below selects the full-screen variant, e.g. 1024 full screen gives 3.
-        int baseri=resolution=="800" ? 0 : resolution=="1024" ? 2 : AutomaticResolution(Screen.PrimaryScreen.Bounds.Size);
-        int screenri=baseri+(Read(root,"Fullscreen","0")=="1" ? 1 : 0);
-        text=SetIni(text,"ScreenMode","ScreenModeRecord",screenri.ToString());
+        int baseIndex=resolution=="800" ? 0 : resolution=="1024" ? 2 : AutomaticResolution(Screen.PrimaryScreen.Bounds.Size);
+        int screenIndex=baseIndex+(Read(root,"Fullscreen","0")=="1" ? 1 : 0);
+        text=SetIni(text,"ScreenMode","ScreenModeRecord",screenIndex.ToString());
         text=SetIni(text,"GameMode","GameModeRecord",Read(root,"Detail","1")=="0" ? "0" : "1");
         string effectPath=Path.Combine(root,"ini","3DEffect.ini");
         string effectDefaultPath=Path.Combine(root,"BRIDETIA","settings-defaults","3DEffect.ini");

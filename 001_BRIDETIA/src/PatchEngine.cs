@@ -153,10 +153,10 @@ namespace BRIDETIA
             // local archive must sit inside the manifest's folder.
             if(Uri.TryCreate(manifestLocation,UriKind.Absolute,out mu)&&mu.Scheme=="https"){ var ar=new Uri(mu,archive); if(ar.Scheme!="https"||ar.Host!=mu.Host||ar.Port!=mu.Port) throw new InvalidDataException("Patch host mismatch"); location=ar.AbsoluteUri; }
             else location=SafePath(Path.GetDirectoryName(Path.GetFullPath(manifestLocation)),archive);
-            long size2; if(!long.TryParse(root.GetAttribute("size"),out size2)||size2<1||size2>256*1024*1024) throw new InvalidDataException("Invalid archive size");
+            long archiveSize; if(!long.TryParse(root.GetAttribute("size"),out archiveSize)||archiveSize<1||archiveSize>256*1024*1024) throw new InvalidDataException("Invalid archive size");
             // The declared archive size serves both as the read limit and as the exact length
             // expected, so a short download fails as well as a long one.
-            Progress("Downloading update...",15); byte[] patch=Read(location,size2); if(patch.Length!=size2||!Hash(patch).Equals(root.GetAttribute("sha256"),StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Patch download verification failed");
+            Progress("Downloading update...",15); byte[] patch=Read(location,archiveSize); if(patch.Length!=archiveSize||!Hash(patch).Equals(root.GetAttribute("sha256"),StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Patch download verification failed");
             Directory.CreateDirectory(Work); var stage=Path.Combine(Work,"stage"); Directory.CreateDirectory(stage); Progress("Verifying client files...",40); Unzip(patch,stage,entries);
             var journal=new XmlDocument(); journal.LoadXml("<transaction/>");
             // The journal records whether each target existed, so rollback deletes files the patch

@@ -45,16 +45,16 @@ internal class CalriVik
         byte[] data = File.ReadAllBytes(path);
         if (Path.GetFileName(path).Equals("Conquer.exe", StringComparison.OrdinalIgnoreCase))
         {
-            const int offset = 536386, offset78 = 536395;
+            const int offset = 536386, secondOffset = 536395;
             // Both bytes must be equal and hold one of three allowed values, or the file is
             // rejected before hashing. A file too short to reach the second offset is rejected
             // too.
-            if (data.Length <= offset78 || data[offset] != data[offset78] || (data[offset] != 0x19 && data[offset] != 0x22 && data[offset] != 0x32))
+            if (data.Length <= secondOffset || data[offset] != data[secondOffset] || (data[offset] != 0x19 && data[offset] != 0x22 && data[offset] != 0x32))
                 throw new Exception("Unsupported FPS setting.");
             // Both bytes are reset to 0x19 so that all three allowed settings give one hash. For
             // example, a file with 0x22 at both offsets hashes the same as one with 0x19. Only the
             // in-memory copy changes, never the file on disk.
-            data[offset] = 0x19; data[offset78] = 0x19;
+            data[offset] = 0x19; data[secondOffset] = 0x19;
         }
         using (SHA256 sha = SHA256.Create())
             return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
