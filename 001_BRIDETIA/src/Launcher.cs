@@ -87,7 +87,7 @@ public sealed class Launcher : Form {
                 File.Copy(manifestPath, backup, true);
                 File.Copy(backup, installedManifest, true);
                 File.Copy(manifestPath, applied, true);
-                File.Copy(applied, Path.Combine(root,"BRIDETIA","installed-manifest.json"), true);
+                File.Copy(applied, installedManifest, true);
                 // Revalidation fills 87 to 97 percent of the bar.
                 engine.Revalidate(root,m,delegate(string message,double progress){ show(message,87+(int)(progress*10)); });
             });

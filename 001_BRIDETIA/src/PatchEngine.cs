@@ -209,7 +209,7 @@ namespace BRIDETIA
                 int h=checked((int)local); if(U32(zip,h)!=0x04034b50||U16(zip,h+8)!=method||U16(zip,h+6)!=flags) throw new InvalidDataException("Invalid ZIP header"); int hn=U16(zip,h+26); if(new UTF8Encoding(false,true).GetString(zip,h+30,hn)!=name) throw new InvalidDataException("ZIP name mismatch"); int data=h+30+hn+U16(zip,h+28); if(data<0||compressed>int.MaxValue||data>zip.Length-(int)compressed) throw new InvalidDataException("Truncated ZIP entry");
                 // Decompression is capped at the declared size, then the length, CRC-32 and the
                 // signed SHA-256 must all match.
-                byte[] raw; using(var ms=new MemoryStream(zip,data,(int)compressed)) if(method==0) raw=Limited(ms,uncompressed); else using(var d=new DeflateStream(ms,CompressionMode.Decompress)) raw=Limited(d,uncompressed); if(raw.Length!=(long)uncompressed||Crc(raw)!=crc||!Hash(raw).Equals(e.Hash,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Extracted patch verification failed");
+                byte[] raw; using(var ms=new MemoryStream(zip,data,(int)compressed)) if(method==0) raw=Limited(ms,uncompressed); else using(var d=new DeflateStream(ms,CompressionMode.Decompress)) raw=Limited(d,uncompressed); if(raw.Length!=uncompressed||Crc(raw)!=crc||!Hash(raw).Equals(e.Hash,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Extracted patch verification failed");
                 var outPath=SafePath(stage,name); Directory.CreateDirectory(Path.GetDirectoryName(outPath)); File.WriteAllBytes(outPath,raw);
                 p+=46+nl+el+cl;
             }
