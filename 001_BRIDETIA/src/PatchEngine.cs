@@ -115,13 +115,13 @@ namespace BRIDETIA
             return stage;
         }
         /// <summary>
-        /// Copies the staged files over the client's and returns a file in BRIDETIA/install-stage that
-        /// holds the manifest just installed.
+        /// Copies the staged files over the client's and returns the file in BRIDETIA/install-stage,
+        /// its folder made, where the caller records the manifest just installed.
         /// </summary>
         public string Install(string source)
         {
             foreach(var e in Pending.Files){ var s=SafePath(source,e.Path); if(!File.Exists(s)) continue; if(BeforeReplace!=null) BeforeReplace(e.Path); var target=SafePath(Root,e.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(s,target,true); }
-            var applied=Path.Combine(Root,"BRIDETIA","install-stage","new-"+Pending.Version+".json"); Directory.CreateDirectory(Path.GetDirectoryName(applied)); File.WriteAllText(applied,new JavaScriptSerializer().Serialize(Pending)); return applied;
+            var applied=Path.Combine(Root,"BRIDETIA","install-stage","new-"+Pending.Version+".json"); Directory.CreateDirectory(Path.GetDirectoryName(applied)); return applied;
         }
         /// <summary>
         /// Rehashes every client file in the manifest; a mismatch throws.
